@@ -1,6 +1,5 @@
 namespace Autodesk.AEC.Interop.DACHBase
 {
-    using System;
     using System.Runtime.InteropServices;
     using System.Threading;
     using Autodesk.AutoCAD.Interop.Common;

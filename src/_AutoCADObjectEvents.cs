@@ -22,11 +22,11 @@ namespace Autodesk.AEC.Interop.DACHBase
             this.m_ModifiedDelegate = null;
         }
 
-        public void Modified(AcadObject A_1)
+        public void Modified(AcadObject pObject)
         {
             if (this.m_ModifiedDelegate != null)
             {
-                this.m_ModifiedDelegate(A_1);
+                this.m_ModifiedDelegate(pObject);
             }
         }
     }
@@ -52,7 +52,7 @@ namespace Autodesk.AEC.Interop.DACHBase
             this.m_aEventSinkHelpers = new System.Collections.ArrayList();
         }
 
-        public void add_Modified(IAcadObjectEvents_ModifiedEventHandler A_1)
+        public void add_Modified(IAcadObjectEvents_ModifiedEventHandler handler)
         {
             Monitor.Enter(this);
             try
@@ -69,7 +69,7 @@ namespace Autodesk.AEC.Interop.DACHBase
                 // event arriving in between is ignored.
                 this.m_ConnectionPoint.Advise(helper, out pdwCookie);
                 helper.m_dwCookie = pdwCookie;
-                helper.m_ModifiedDelegate = A_1;
+                helper.m_ModifiedDelegate = handler;
                 this.m_aEventSinkHelpers.Add(helper);
             }
             finally
@@ -78,7 +78,7 @@ namespace Autodesk.AEC.Interop.DACHBase
             }
         }
 
-        public void remove_Modified(IAcadObjectEvents_ModifiedEventHandler A_1)
+        public void remove_Modified(IAcadObjectEvents_ModifiedEventHandler handler)
         {
             Monitor.Enter(this);
             try
@@ -97,7 +97,7 @@ namespace Autodesk.AEC.Interop.DACHBase
                             // Only the first sink holding an equal delegate is removed. A handler
                             // added twice needs two removes, and an unknown handler leaves
                             // everything unchanged.
-                            if ((helper.m_ModifiedDelegate != null) && helper.m_ModifiedDelegate.Equals(A_1))
+                            if ((helper.m_ModifiedDelegate != null) && helper.m_ModifiedDelegate.Equals(handler))
                             {
                                 this.m_aEventSinkHelpers.RemoveAt(index);
                                 // Unadvise takes the cookie returned by Advise for this sink. A
@@ -127,9 +127,9 @@ namespace Autodesk.AEC.Interop.DACHBase
         }
 
         // Constructor
-        public IAcadObjectEvents_EventProvider(object A_1)
+        public IAcadObjectEvents_EventProvider(object connectionPointContainer)
         {
-            this.m_ConnectionPointContainer = (System.Runtime.InteropServices.ComTypes.IConnectionPointContainer)A_1;
+            this.m_ConnectionPointContainer = (System.Runtime.InteropServices.ComTypes.IConnectionPointContainer)connectionPointContainer;
         }
 
         public void Dispose()

@@ -64,11 +64,9 @@ namespace Autodesk.AEC.Interop.DACHBase
                     this.Init();
                 }
                 IAcadObjectEvents_SinkHelper helper = new IAcadObjectEvents_SinkHelper();
-                int pdwCookie = 0;
                 // The sink is advised before its delegate is set. Modified checks for null, so an
                 // event arriving in between is ignored.
-                this.m_ConnectionPoint.Advise(helper, out pdwCookie);
-                helper.m_dwCookie = pdwCookie;
+                this.m_ConnectionPoint.Advise(helper, out helper.m_dwCookie);
                 helper.m_ModifiedDelegate = handler;
                 this.m_aEventSinkHelpers.Add(helper);
             }
